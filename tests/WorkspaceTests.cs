@@ -47,7 +47,7 @@ public sealed class WorkspaceTests : IDisposable
     public void Dispose()
     {
         foreach (Form form in Windows("Soltator")) form.BeginInvoke(new Action(form.Close));
-        program.Join();
+        program.Join(30000);
         if (File.Exists(home)) File.Delete(home);
         else Directory.Delete(home, true);
     }
@@ -127,6 +127,7 @@ public sealed class WorkspaceTests : IDisposable
         Start();
         Form box = Until(() => Windows("Soltator · Microsoft WebView2").FirstOrDefault());
         Assert.True(Part<Button>().Visible);
-        box.Invoke(new Action(box.Close));
+        On(box.Close);
+        Until(() => Part<Button>().Enabled);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the WebView2 SDK and its Edge runtime, which need Windows: no rendering, no JavaScript.
+// Stand-in for the WebView2 SDK and its Edge runtime, which need Windows.
 using System;
 using System.IO;
 using System.Net;
