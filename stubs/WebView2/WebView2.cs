@@ -43,7 +43,7 @@ namespace Microsoft.Web.WebView2.Core
                 try { using (await WebRequest.Create(uri).GetResponseAsync().ConfigureAwait(false)) { } }
                 catch (WebException e) when (e.Response is null) { end = new() { WebErrorStatus = CoreWebView2WebErrorStatus.CannotConnect }; }
                 catch (WebException) { }
-                view.BeginInvoke(new Action(() => NavigationCompleted?.Invoke(this, end)));
+                if (view.IsHandleCreated) view.BeginInvoke(new Action(() => NavigationCompleted?.Invoke(this, end)));
                 return;
             }
             NavigationCompleted?.Invoke(this, end);
