@@ -78,7 +78,7 @@ internal sealed class Workspace : Form
         shell.PermissionRequested += delegate (object sender, CoreWebView2PermissionRequestedEventArgs e)
         {
             // An unparsable origin is denied. Portal requests keep their default state.
-            if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri address) || !IsPortal(address)) e.State = CoreWebView2PermissionState.Deny;
+            if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri origin) || !IsPortal(origin)) e.State = CoreWebView2PermissionState.Deny;
         };
         shell.NavigationCompleted += delegate (object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
